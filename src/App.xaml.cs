@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ASPLintUI;
+
+public partial class App : Application
+{
+}
