@@ -75,7 +75,8 @@ internal static class Program
         int firstScript = text.IndexOf("<%", StringComparison.Ordinal);
         if (firstScript < 0) yield break;
 
-        for (int open = firstScript; open >= 0; open = text.IndexOf("<%", open + 2, StringComparison.Ordinal))
+        int open = firstScript;
+        while (open >= 0)
         {
             int close = text.IndexOf("%>", open + 2, StringComparison.Ordinal);
             if (close < 0)
@@ -83,7 +84,7 @@ internal static class Program
                 yield return (LineOf(text, open), "'<%' is never closed by '%>'.");
                 break;
             }
-            open = close;
+            open = text.IndexOf("<%", close + 2, StringComparison.Ordinal);
         }
 
         if (!OptionExplicit.IsMatch(text))
