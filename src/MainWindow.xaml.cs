@@ -100,10 +100,14 @@ public partial class MainWindow : Window
         using var process = new Process { StartInfo = startInfo };
         process.Start();
 
+        // Standard output is not shown, but it is drained, so a linter that fills the pipe
+        // doesn't block and never exit.
+        var outputTask = process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+
         // Read output asynchronously to get progress info
         var progressRegex = new Regex(@"(\d+)%\s*\((\d+)/(\d+)\)");
         
-        _ = Task.Run(async () =>
+        var errorTask = Task.Run(async () =>
         {
             char[] buffer = new char[256];
             var lineBuffer = new System.Text.StringBuilder();
@@ -149,6 +153,8 @@ public partial class MainWindow : Window
         });
 
         await process.WaitForExitAsync();
+        // Both readers finish first, so no late progress update overwrites the final status.
+        await Task.WhenAll(outputTask, errorTask);
 
         Dispatcher.Invoke(() =>
         {
