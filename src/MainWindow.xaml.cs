@@ -112,10 +112,10 @@ public partial class MainWindow : Window
             char[] buffer = new char[256];
             var lineBuffer = new System.Text.StringBuilder();
             
-            int totalRead;
-            while ((totalRead = await process.StandardError.ReadAsync(buffer, 0, buffer.Length)) > 0)
+            int charsRead;
+            while ((charsRead = await process.StandardError.ReadAsync(buffer, 0, buffer.Length)) > 0)
             {
-                for (int i = 0; i < totalRead; i++)
+                for (int i = 0; i < charsRead; i++)
                 {
                     // A bare '\r' also ends a line, so output that redraws in place with carriage
                     // returns is still read line by line. The empty line between '\r' and '\n'
